@@ -49,19 +49,27 @@ namespace Brimerel.TriPlusII.DataObjects
             List<TriPlusIIParameterDefinition> definitions = new List<TriPlusIIParameterDefinition>();
             foreach (KeyValuePair<string, string> line in GetSection(PageSectionPrefix + pageID, null))
             {
-                string[] fields = (line.Value + ";;;;;").Split(';');
-                TriPlusIIParameterDefinition definition = new TriPlusIIParameterDefinition();
-                definition.Name = line.Key;
-                definition.Caption = fields[0];
-                definition.DefaultValue = fields[1];
-                definition.Value = fields[1];
-                definition.Minimum = ParseBound(fields[2]);
-                definition.Maximum = ParseBound(fields[3]);
-                definition.Unit = fields[4];
-                definition.Choices = fields[5].Length > 0 ? fields[5].Split('|') : new string[0];
-                definitions.Add(definition);
+                definitions.Add(ParseDefinition(line.Key, line.Value));
             }
             return definitions;
+        }
+
+        /// <summary>
+        /// A definition from its fields: Caption;Default;Minimum;Maximum;Unit;Choice|Choice.
+        /// </summary>
+        public static TriPlusIIParameterDefinition ParseDefinition(string name, string text)
+        {
+            string[] fields = (text + ";;;;;").Split(';');
+            TriPlusIIParameterDefinition definition = new TriPlusIIParameterDefinition();
+            definition.Name = name;
+            definition.Caption = fields[0];
+            definition.DefaultValue = fields[1];
+            definition.Value = fields[1];
+            definition.Minimum = ParseBound(fields[2]);
+            definition.Maximum = ParseBound(fields[3]);
+            definition.Unit = fields[4];
+            definition.Choices = fields[5].Length > 0 ? fields[5].Split('|') : new string[0];
+            return definition;
         }
 
         /// <summary>

@@ -1046,7 +1046,16 @@ namespace Brimerel.TriPlusII.Managers
 
 		private void StartLCInjPortCleanCycleOffline()
 		{
-			
+			if (this.m_Thread != null)
+			{
+				MessageBox.Show(ResourceUtility.GetString("Manager_CannotRunOfflineCommand"), methodEditorManager.DeviceName);
+				return;
+			}
+			this.SetupOfflineCommandData(ref m_OfflineCommandData);
+			m_OfflineCommandParameters = new CommandParameters();
+			m_OfflineCommandParameters.MethodName = "Cmd_LC_Injection_Port_Wash";
+			m_OfflineCommandParameters.SetMethodParameters(m_OfflineCommandData.GetMethodParameters("Offline_Command_LC_Injection_Port_Wash", null));
+			this.RunOfflineCommand("OfflineCommand", true);
 		}
 		
 		public void ShowSamplerView()

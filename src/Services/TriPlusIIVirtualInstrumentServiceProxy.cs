@@ -107,12 +107,12 @@ namespace Brimerel.TriPlusII.Services
 
         public string ValidateMethod2(string scriptName, IDictionary<string, DataValue> parameters, string methodScript)
         {
-            return Service.ValidateMethod2(scriptName, IDictionary<string, parameters, methodScript);
+            return Service.ValidateMethod2(scriptName, parameters, methodScript);
         }
 
         public bool StartOfflineRun(string scriptName, IDictionary<string, DataValue> methodParameters, IDictionary<string, DataValue> sampleParameters, string methodScript, string[] vials, bool isGetResult, int repetition)
         {
-            return Service.StartOfflineRun(scriptName, IDictionary<string, methodParameters, IDictionary<string, sampleParameters, methodScript, vials, isGetResult, repetition);
+            return Service.StartOfflineRun(scriptName, methodParameters, sampleParameters, methodScript, vials, isGetResult, repetition);
         }
 
         public bool StartRunWithVials(int firstVial, int lastVial, int repetition)
@@ -147,7 +147,7 @@ namespace Brimerel.TriPlusII.Services
 
         public void DownloadMethod(string scriptName, IDictionary<string, DataValue> parameters, string methodScript)
         {
-            Service.DownloadMethod(scriptName, IDictionary<string, parameters, methodScript);
+            Service.DownloadMethod(scriptName, parameters, methodScript);
         }
 
         public byte[] GetModuleConfiguration()
