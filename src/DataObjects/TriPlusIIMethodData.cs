@@ -92,7 +92,8 @@ namespace Brimerel.TriPlusII.DataObjects
 
         /// <summary>
         /// Every value of the method with its definition: the custom parameters, or the values
-        /// of the mode's pages, then the modules it uses.
+        /// of the mode's pages and the other values it holds (such as those of its dialogs), then
+        /// the modules it uses.
         /// </summary>
         public List<TriPlusIIParameterDefinition> GetDescribedValues()
         {
@@ -108,6 +109,16 @@ namespace Brimerel.TriPlusII.DataObjects
                     foreach (TriPlusIIParameterDefinition definition in MethodSettings.GetPageDefinitions(page))
                     {
                         definition.Value = GetValue(definition.Name);
+                        values.Add(definition);
+                    }
+                }
+                foreach (DataValue stored in Values)
+                {
+                    TriPlusIIParameterDefinition definition = MethodSettings.FindDefinition(stored.Name);
+                    if (definition != null && !values.Exists(v => v.Name == stored.Name))
+                    {
+                        definition = (TriPlusIIParameterDefinition)definition.Clone();
+                        definition.Value = stored.Value;
                         values.Add(definition);
                     }
                 }

@@ -15,12 +15,12 @@ namespace Brimerel.TriPlusII.Utilities
         }
 
         /// <summary>
-        /// The folder of the plug-in's assembly; its Data folder holds the shipped settings,
-        /// templates and custom scripts.
+        /// The folder the plug-in's assembly was loaded from (even when the host runs a shadow
+        /// copy); its Data folder holds the shipped settings, templates and custom scripts.
         /// </summary>
         public static string StartupPath
         {
-            get { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); }
+            get { return Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath); }
         }
     }
 }

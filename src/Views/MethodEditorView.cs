@@ -5,15 +5,12 @@ using System.Drawing;
 using System.Collections;
 using System.IO;
 using Brimerel.TriPlusII.Controls;
-using Brimerel.Interfaces.TriPlusII.AccessV1;
 using Brimerel.TriPlusII.Utilities;
 using Brimerel.TriPlusII.DataObjects;
 using Brimerel.TriPlusII.Services;
 using Brimerel.TriPlusII.Managers;
 using Brimerel.TriPlusII.Definitions;
 using Brimerel.TriPlusII.Interfaces;
-using Brimerel.Interfaces.ExecuteAccess_V1;
-using Brimerel.GCMS.Xcalibur.Base.LCTermination;
 using System.Collections.Generic;
 using Brimerel.GCMS.Xcalibur;
 
@@ -632,10 +629,10 @@ namespace Brimerel.TriPlusII.Views
                 DeviceName = GenericUtilities.GetDeviceName(dataInfo.Configuration.TriPlusType);
             }
 
-            // Set GroupBoxInjectionMode visible for LVI mode
-            if (dataInfo.WorkingMode == eWorkingMode.LVI)
+            // Set GroupBoxInjectionMode visible for Syringe mode
+            if (dataInfo.WorkingMode == eWorkingMode.Syringe)
             {
-                // LVI shows the injection-mode group box, so it keeps the designer width. Other
+                // Syringe shows the injection-mode group box, so it keeps the designer width. Other
                 // modes shrink to the tab control plus 10 px.
                 tableLayoutPanel.Width = tableLayoutPanelWidth;
                 this.groupBoxInjectionMode.Visible = true;
@@ -892,11 +889,11 @@ namespace Brimerel.TriPlusII.Views
             // 所以就讓m_EditSamplerModuleDialog都保持第一次開始時，而Dialog Hashtable的Contril內容也是最新的，以前的功能是一直new出來的表格資料都來自前一次
 
             // ToolBar Button : Module Configuration
-            if (dataInfo.WorkingMode == eWorkingMode.LVI ||
-                dataInfo.WorkingMode == eWorkingMode.ITEX ||
-                dataInfo.WorkingMode == eWorkingMode.HeadSpace ||
-                dataInfo.WorkingMode == eWorkingMode.SPME ||
-                dataInfo.WorkingMode == eWorkingMode.SPMEArrow)
+            if (dataInfo.WorkingMode == eWorkingMode.Syringe ||
+                dataInfo.WorkingMode == eWorkingMode.IT_EX ||
+                dataInfo.WorkingMode == eWorkingMode.Headspace ||
+                dataInfo.WorkingMode == eWorkingMode.Fiber ||
+                dataInfo.WorkingMode == eWorkingMode.SPMEarrow)
             {
                 if (m_EditSamplerModuleDialog == null)
                 {
@@ -911,7 +908,7 @@ namespace Brimerel.TriPlusII.Views
             }
 
             // ToolBar Button : Injection Speed 
-            if (dataInfo.WorkingMode == eWorkingMode.LVI)
+            if (dataInfo.WorkingMode == eWorkingMode.Syringe)
             {
                 if (m_LVInjectionSpeedDialog == null)
                 {
@@ -1149,10 +1146,10 @@ namespace Brimerel.TriPlusII.Views
                     }
 
                     toolStripStatusLabel.ToolTipText = newMessage;
-                    // The full text stays in the tooltip and only the label is cut. LVI keeps the
+                    // The full text stays in the tooltip and only the label is cut. Syringe keeps the
                     // wider layout and allows 150 characters, other modes 120. For example, a
-                    // 200-character message outside LVI shows its first 120 characters plus "...".
-                    if (m_dataInfo.WorkingMode == eWorkingMode.LVI)
+                    // 200-character message outside Syringe shows its first 120 characters plus "...".
+                    if (m_dataInfo.WorkingMode == eWorkingMode.Syringe)
                     {
                         if (newMessage.Length > 150)
                         {

@@ -1,0 +1,14 @@
+namespace Brimerel.TriPlusII.Views
+{
+    /// <summary>
+    /// The values of an offline syringe wash.
+    /// </summary>
+    public class WashesOfflineDialog : ValueDialog
+    {
+        public WashesOfflineDialog()
+            : base("OfflineWashes", "Syringe Wash")
+        {
+            this.Name = "WashesOfflineDialog";
+        }
+    }
+}
