@@ -182,7 +182,7 @@ namespace Brimerel.TriPlusII.Tests
             {
                 if (form.Modal)
                 {
-                    form.Invoke(new MethodInvoker(() => form.DialogResult = DialogResult.OK));
+                    form.BeginInvoke(new MethodInvoker(() => form.DialogResult = DialogResult.OK));
                 }
             }
         }

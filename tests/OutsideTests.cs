@@ -89,13 +89,13 @@ namespace Brimerel.TriPlusII.Tests
                 Thread.Sleep(500);
                 Assert.Single(Windows("Terminal"));
 
-                terminal.Invoke(new MethodInvoker(terminal.Close));
-                Assert.True(SpinWait.SpinUntil(() => UIUtility.m_ShowTerminalAppThread == null && !host.Server.IsVirtualTerminalConnected(), 5000));
+                terminal.BeginInvoke(new MethodInvoker(terminal.Close));
+                Assert.True(SpinWait.SpinUntil(() => UIUtility.m_ShowTerminalAppThread == null && !host.Server.IsVirtualTerminalConnected() && Windows("Terminal").Length == 0, 5000));
 
                 host.Manager.ExecutionManager.ExecuteCommand((uint)eMenuCommandID.ID_VT_READONLY);
                 terminal = WaitForWindow("Terminal");
                 Assert.False(host.Server.IsVirtualTerminalConnected());
-                terminal.Invoke(new MethodInvoker(terminal.Close));
+                terminal.BeginInvoke(new MethodInvoker(terminal.Close));
             }
         }
 
@@ -109,7 +109,7 @@ namespace Brimerel.TriPlusII.Tests
 
                 Form viewer = WaitForWindow("3DViewer");
                 Assert.Single(Windows("3DViewer"));
-                viewer.Invoke(new MethodInvoker(viewer.Close));
+                viewer.BeginInvoke(new MethodInvoker(viewer.Close));
             }
         }
 

@@ -10,6 +10,8 @@ using Brimerel.TriPlusII.Interfaces;
 using Brimerel.TriPlusII.InstrumentServer;
 using Brimerel.TriPlusII.Managers;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brimerel.TriPlusII.Tests
 {
     /// <summary>
@@ -29,6 +31,8 @@ namespace Brimerel.TriPlusII.Tests
             Manager.Initialize();
             Manager.MethodEditorManager.CreateVisual(Window.Handle);
             Manager.New();
+            Window.Show();
+            Application.DoEvents();
         }
 
         public MethodEditorManager Editor { get { return Manager.MethodEditorManager; } }
@@ -55,12 +59,17 @@ namespace Brimerel.TriPlusII.Tests
     public static class Modal
     {
         public static List<string> Seen = new List<string>();
+        private static Timer m_Timer;
 
         public static void Answer(params Func<Form, DialogResult>[] answers)
         {
             Queue<Func<Form, DialogResult>> queue = new Queue<Func<Form, DialogResult>>(answers);
             Seen = new List<string>();
-            Timer timer = new Timer { Interval = 50 };
+            if (m_Timer != null)
+            {
+                m_Timer.Dispose();
+            }
+            Timer timer = m_Timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
                 Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
@@ -69,10 +78,20 @@ namespace Brimerel.TriPlusII.Tests
                     timer.Enabled = queue.Count > 0;
                     return;
                 }
-                Seen.Add(form.Text + "|" + string.Join("|", AllControls(form).Select(c => c.Text)));
+                Seen.Add(form.Text + "|" + string.Join("|", AllControls(form).Select(c => c.Text)) + "|" + string.Join("|", Texts(form)));
                 form.DialogResult = queue.Dequeue()(form);
             };
             timer.Start();
+        }
+
+        /// <summary>
+        /// The texts a window keeps in its own fields, such as the message of a message box,
+        /// which Mono draws instead of putting into a control.
+        /// </summary>
+        private static IEnumerable<string> Texts(Form form)
+        {
+            return form.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Where(field => field.FieldType == typeof(string)).Select(field => (string)field.GetValue(form));
         }
 
         public static IEnumerable<Control> AllControls(Control parent)

@@ -216,7 +216,7 @@ namespace Brimerel.TriPlusII.Controls
 
         /// <summary>
         /// Asks the instrument (through the editor manager) for the parameters of a script and,
-        /// when it answers with some, gives them to the method and shows it again.
+        /// when it answers with some, shows them.
         /// </summary>
         private void RequestParameters(string eventName, string requestData)
         {
@@ -232,8 +232,11 @@ namespace Brimerel.TriPlusII.Controls
                 IDictionary<string, TriPlusIIParameterDefinition> parameters = request.OutData as IDictionary<string, TriPlusIIParameterDefinition>;
                 if (parameters != null && parameters.Count > 0)
                 {
-                    m_Bound.SetParameters(parameters);
-                    ShowData(m_Bound);
+                    // The page shows them until GetData hands them on, so that the method counts
+                    // as modified.
+                    TriPlusIIMethodData read = (TriPlusIIMethodData)m_Bound.Clone();
+                    read.SetParameters(parameters);
+                    ShowData(read);
                 }
             }
             catch (Exception ex)

@@ -54,7 +54,7 @@ namespace Brimerel.TriPlusII.DataObjects
                 }
                 if ((!double.IsNaN(Minimum) && number < Minimum) || (!double.IsNaN(Maximum) && number > Maximum))
                 {
-                    return string.Format(ResourceUtility.GetString("Validate_OutOfRange"), caption, value, Minimum, Maximum, Unit);
+                    return string.Format(ResourceUtility.GetString("Validate_OutOfRange"), caption, value, Minimum, Maximum, string.IsNullOrEmpty(Unit) ? "" : " " + Unit);
                 }
             }
             return null;

@@ -16,8 +16,13 @@ namespace Brimerel.TriPlusII.Views
         private Button buttonCancel;
 
         public ValueDialog(string pageID, string title)
+            : this(new ValuePage(pageID), title)
         {
-            m_MainControl = new ValuePage(pageID);
+        }
+
+        protected ValueDialog(MethodBaseCtrl mainControl, string title)
+        {
+            m_MainControl = mainControl;
             InitializeComponent(title);
         }
 

@@ -1,3 +1,5 @@
+using Brimerel.TriPlusII.Controls;
+
 namespace Brimerel.TriPlusII.Views
 {
     /// <summary>
@@ -6,7 +8,7 @@ namespace Brimerel.TriPlusII.Views
     public class WashesOfflineDialog : ValueDialog
     {
         public WashesOfflineDialog()
-            : base("OfflineWashes", "Syringe Wash")
+            : base(new SyringeWashPage(), "Syringe Wash")
         {
             this.Name = "WashesOfflineDialog";
         }
