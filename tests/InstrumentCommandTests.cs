@@ -93,7 +93,7 @@ namespace Brimerel.TriPlusII.Tests
                 Assert.True(host.Manager.ExecutionManager.ExecuteCommand((uint)eMenuCommandID.ID_BARCODE));
                 Assert.True(finished.WaitOne(15000));
                 Assert.Contains("Tray1", barcode);
-                CloseOpenWindows();
+                Modal.CloseMessageOfCommand();
 
                 Remove(host, ModuleData.BarcodeReader);
                 Modal.Answer(box => DialogResult.OK);
@@ -115,6 +115,7 @@ namespace Brimerel.TriPlusII.Tests
                 Assert.False(host.Manager.ExecutionManager.ExecuteCommand((uint)eMenuCommandID.ID_SYRINGEWASH));
                 Assert.Contains(Modal.Seen, text => text.Contains("another command is running"));
                 Assert.True(host.Manager.ExecutionManager.ExecuteCommand((uint)eMenuCommandID.ID_STOP));
+                Modal.CloseMessageOfCommand();
             }
         }
 
@@ -170,20 +171,6 @@ namespace Brimerel.TriPlusII.Tests
                 rsh.Manager.AppEnvironment.InstanceID = 3;
                 Assert.Equal("TriPlus RSH_3", rsh.Manager.ExecutionManager.GetMenuString((uint)eMenuCommandID.ID_MENU));
                 Assert.Equal("Stop", rsh.Manager.ExecutionManager.GetMenuString((uint)eMenuCommandID.ID_STOP));
-            }
-        }
-
-        /// <summary>
-        /// Closes the windows that commands left open on their own threads.
-        /// </summary>
-        public static void CloseOpenWindows()
-        {
-            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (form.Modal)
-                {
-                    form.BeginInvoke(new MethodInvoker(() => form.DialogResult = DialogResult.OK));
-                }
             }
         }
     }

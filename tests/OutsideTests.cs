@@ -71,9 +71,9 @@ namespace Brimerel.TriPlusII.Tests
                 }
 
                 Func<int, bool> inked = y => Enumerable.Range(20, 300).Any(x => page.GetPixel(x, y).GetBrightness() < 0.5f);
-                Assert.True(Enumerable.Range(20, 15).Any(inked));
-                Assert.True(Enumerable.Range(300, 100).Any(inked));
-                Assert.False(Enumerable.Range(700, 150).Any(inked));
+                Assert.Contains(Enumerable.Range(20, 15), y => inked(y));
+                Assert.Contains(Enumerable.Range(300, 100), y => inked(y));
+                Assert.DoesNotContain(Enumerable.Range(700, 150), y => inked(y));
             }
         }
 

@@ -72,7 +72,7 @@ namespace Brimerel.TriPlusII.Tests
             Timer timer = m_Timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired);
                 if (form == null || queue.Count == 0)
                 {
                     timer.Enabled = queue.Count > 0;
@@ -82,6 +82,17 @@ namespace Brimerel.TriPlusII.Tests
                 form.DialogResult = queue.Dequeue()(form);
             };
             timer.Start();
+        }
+
+        /// <summary>
+        /// Closes the message that a command shows on its own thread once it has ended.
+        /// </summary>
+        public static void CloseMessageOfCommand()
+        {
+            Form message = null;
+            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => (message = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(form => form.Modal && form.InvokeRequired)) != null, 10000));
+            message.BeginInvoke(new MethodInvoker(() => message.DialogResult = DialogResult.OK));
+            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => !Application.OpenForms.Cast<Form>().ToList().Contains(message), 5000));
         }
 
         /// <summary>
