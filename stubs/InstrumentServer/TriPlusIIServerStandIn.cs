@@ -492,15 +492,12 @@ namespace Brimerel.TriPlusII.InstrumentServer
         private static Script CreateModeScript(string mode)
         {
             Script script = new Script { Name = mode, Description = "Built-in script of the " + mode + " sampling mode", IsMode = true };
-            ItemValue item = DataDefinitionUtility.GetItem(DataDefinitionUtility.MethodUIDef, mode);
-            if (item != null && item.Children != null)
+            TriPlusIIMethodData method = new TriPlusIIMethodData { WorkingMode = (eWorkingMode)Enum.Parse(typeof(eWorkingMode), mode) };
+            foreach (string page in method.GetPageIDs())
             {
-                foreach (ItemValue page in item.Children.Items)
+                foreach (TriPlusIIParameterDefinition definition in MethodSettings.GetPageDefinitions(page))
                 {
-                    foreach (TriPlusIIParameterDefinition definition in MethodSettings.GetPageDefinitions(page.ID))
-                    {
-                        script.Definitions[definition.Name] = definition;
-                    }
+                    script.Definitions[definition.Name] = definition;
                 }
             }
             return script;
