@@ -33,6 +33,7 @@ namespace Brimerel.TriPlusII.Tests
             Manager.New();
             Window.Show();
             Application.DoEvents();
+            Modal.Answer();
         }
 
         public MethodEditorManager Editor { get { return Manager.MethodEditorManager; } }
@@ -49,39 +50,91 @@ namespace Brimerel.TriPlusII.Tests
         {
             Editor.MethodEditorView.Shutdown();
             Window.Dispose();
+            Modal.Check();
         }
     }
 
     /// <summary>
     /// Answers the modal windows that a call opens on this thread: each is handed to the next
-    /// answer, which fills it in and says how it closes.
+    /// answer, which fills it in and says how it closes. A window that no answer expects, or
+    /// whose answer fails, is cancelled, and Check fails the test for it.
     /// </summary>
     public static class Modal
     {
         public static List<string> Seen = new List<string>();
+        private static Queue<Func<Form, DialogResult>> m_Answers = new Queue<Func<Form, DialogResult>>();
+        private static readonly List<Form> m_Answering = new List<Form>();
+        private static readonly List<string> m_Failures = new List<string>();
         private static Timer m_Timer;
 
         public static void Answer(params Func<Form, DialogResult>[] answers)
         {
-            Queue<Func<Form, DialogResult>> queue = new Queue<Func<Form, DialogResult>>(answers);
+            m_Answers = new Queue<Func<Form, DialogResult>>(answers);
             Seen = new List<string>();
+            if (m_Timer == null)
+            {
+                m_Timer = new Timer { Interval = 50 };
+                m_Timer.Tick += (s, e) => AnswerTopWindow();
+                m_Timer.Start();
+            }
+        }
+
+        /// <summary>
+        /// Answers the top modal window. The answer runs after this tick, since Mono's timer does
+        /// not tick while its handler runs, and an answer may open the next window.
+        /// </summary>
+        private static void AnswerTopWindow()
+        {
+            Form form = OpenForms().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired);
+            if (form == null || m_Answering.Contains(form))
+            {
+                return;
+            }
+            string seen = form.Text + "|" + string.Join("|", AllControls(form).Select(c => c.Text)) + "|" + string.Join("|", Texts(form));
+            Seen.Add(seen);
+            if (m_Answers.Count == 0)
+            {
+                m_Failures.Add("No answer expected the window " + seen);
+                form.DialogResult = DialogResult.Cancel;
+                return;
+            }
+            Func<Form, DialogResult> answer = m_Answers.Dequeue();
+            m_Answering.Add(form);
+            form.BeginInvoke(new MethodInvoker(() =>
+            {
+                DialogResult result = DialogResult.Cancel;
+                try
+                {
+                    result = answer(form);
+                }
+                catch (Exception ex)
+                {
+                    m_Failures.Add("The answer to the window " + seen + " failed: " + ex.Message);
+                }
+                m_Answering.Remove(form);
+                form.DialogResult = result;
+            }));
+        }
+
+        /// <summary>
+        /// Stops answering. Fails when a window came that no answer expected, an answer failed or
+        /// an expected window did not come.
+        /// </summary>
+        public static void Check()
+        {
             if (m_Timer != null)
             {
                 m_Timer.Dispose();
+                m_Timer = null;
             }
-            Timer timer = m_Timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+            if (m_Answers.Count > 0)
             {
-                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired);
-                if (form == null || queue.Count == 0)
-                {
-                    timer.Enabled = queue.Count > 0;
-                    return;
-                }
-                Seen.Add(form.Text + "|" + string.Join("|", AllControls(form).Select(c => c.Text)) + "|" + string.Join("|", Texts(form)));
-                form.DialogResult = queue.Dequeue()(form);
-            };
-            timer.Start();
+                m_Failures.Add(m_Answers.Count + " expected window(s) did not come");
+            }
+            string failures = string.Join("; ", m_Failures);
+            m_Failures.Clear();
+            m_Answers.Clear();
+            Xunit.Assert.True(failures.Length == 0, failures);
         }
 
         /// <summary>
@@ -90,9 +143,27 @@ namespace Brimerel.TriPlusII.Tests
         public static void CloseMessageOfCommand()
         {
             Form message = null;
-            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => (message = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(form => form.Modal && form.InvokeRequired)) != null, 10000));
+            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => (message = OpenForms().FirstOrDefault(form => form.Modal && form.InvokeRequired)) != null, 10000));
             message.BeginInvoke(new MethodInvoker(() => message.DialogResult = DialogResult.OK));
-            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => !Application.OpenForms.Cast<Form>().ToList().Contains(message), 5000));
+            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => !OpenForms().Contains(message), 5000));
+        }
+
+        /// <summary>
+        /// A copy of the open windows. A command's thread may open or close one meanwhile, which
+        /// breaks the copy, so it is then taken again.
+        /// </summary>
+        private static List<Form> OpenForms()
+        {
+            while (true)
+            {
+                try
+                {
+                    return Application.OpenForms.OfType<Form>().ToList();
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
         }
 
         /// <summary>
