@@ -56,11 +56,12 @@ namespace Brimerel.TriPlusII.Tests
                 host.NewMethod("Syringe");
                 Screen.Edit(host.Window, "PostWashSolventA", "16");
                 string message = "";
+                Modal.Answer(box => DialogResult.OK);
 
-                Assert.False(host.Editor.CanBeSaved(ref message));
-                Assert.Contains("Post-injection solvent washes", message);
                 Assert.False(host.Manager.Save(false));
+                Assert.Equal("TriPlus RSH|OK|Post-injection solvent washes: 16 is outside 0 to 15.", Modal.Seen.Single().TrimEnd('|'));
                 Screen.Edit(host.Window, "PostWashSolventA", "");
+                Modal.Answer(box => DialogResult.OK);
                 Assert.False(host.Editor.CanBeSaved(ref message));
                 Assert.Contains("required", message);
             }
@@ -164,7 +165,7 @@ namespace Brimerel.TriPlusII.Tests
         }
 
         [Fact]
-        public void CustomPageReadsTheScriptParametersFromTheInstrument()
+        public void CustomPageReadsTheScriptParametersFromTheInstrumentAndChecksTheirValues()
         {
             using (Host host = new Host())
             {
@@ -178,6 +179,11 @@ namespace Brimerel.TriPlusII.Tests
                 Assert.Equal("Volume", method.MethodParameterValues.Single().Name);
                 Assert.Equal("Injects twice", method.MethodDescription);
                 Assert.Equal("1", method.GetMethodParameters()["Volume"].Value);
+
+                Modal.Find<DataGridView>(host.Window).Rows[0].Cells[2].Value = "20";
+                Modal.Answer(box => DialogResult.OK);
+                Assert.False(host.Manager.Save(false));
+                Assert.Contains("Volume: 20 is outside 0.1 to 10 µL.", Modal.Seen.Single());
             }
         }
     }

@@ -102,8 +102,7 @@ namespace Brimerel.TriPlusII.Controls
                 string message = parameter.Validate(parameter.Value);
                 if (message != null)
                 {
-                    errMsg = message;
-                    return false;
+                    return Refuse(message, ref errMsg);
                 }
             }
             return true;

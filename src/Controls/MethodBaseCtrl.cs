@@ -17,6 +17,11 @@ namespace Brimerel.TriPlusII.Controls
         /// </summary>
         protected AppEnvironment Environment = new AppEnvironment();
 
+        /// <summary>
+        /// The configuration of the method last shown; it names the device in messages.
+        /// </summary>
+        protected TriPlusIIConfigurationData Configuration = new TriPlusIIConfigurationData();
+
         public virtual bool IsModified(TriPlusIIMethodData savedData)
         {
             return false;
@@ -42,6 +47,21 @@ namespace Brimerel.TriPlusII.Controls
             {
                 Environment = data.AppEnvironment;
             }
+            if (data.Configuration != null)
+            {
+                Configuration = data.Configuration;
+            }
+        }
+
+        /// <summary>
+        /// Refuses a value: the user is told why, in a message titled with the device name, and
+        /// errMsg gets the same text.
+        /// </summary>
+        protected bool Refuse(string message, ref string errMsg)
+        {
+            errMsg = message;
+            MessageBox.Show(message, GenericUtilities.GetDeviceName(Configuration.TriPlusType), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return false;
         }
 
         /// <summary>

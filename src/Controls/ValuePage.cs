@@ -129,8 +129,7 @@ namespace Brimerel.TriPlusII.Controls
                 string message = definition.Validate(GetEditorValue(m_Editors[definition.Name]));
                 if (message != null)
                 {
-                    errMsg = message;
-                    return false;
+                    return Refuse(message, ref errMsg);
                 }
             }
             return true;

@@ -55,10 +55,10 @@ namespace Brimerel.TriPlusII.Views
 
         private void buttonOK_Click(object sender, EventArgs e)
         {
+            // The page tells the user why it refuses a value.
             string msg = "";
             if (!m_MainControl.ValidateUI(false, ref msg))
             {
-                MessageBox.Show(this, msg, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             this.DialogResult = DialogResult.OK;
