@@ -41,7 +41,7 @@ namespace ExampleHost
 
             MenuStrip menu = new MenuStrip();
             ToolStripMenuItem file = new ToolStripMenuItem("&File");
-            file.DropDownItems.Add("&New", null, (s, e) => m_Manager.New());
+            file.DropDownItems.Add("&New", null, (s, e) => { if (m_Manager.QuerySave()) { m_Manager.New(); } });
             file.DropDownItems.Add("&Open...", null, (s, e) => m_Manager.Open("", false, false));
             file.DropDownItems.Add("&Save", null, (s, e) => m_Manager.Save(false));
             file.DropDownItems.Add("Save &As...", null, (s, e) => m_Manager.Save(true));
@@ -62,7 +62,12 @@ namespace ExampleHost
                     }
                 }
             };
-            commands.ItemClicked += (s, e) => m_Manager.ExecutionManager.ExecuteCommand((uint)e.ClickedItem.Tag);
+            commands.ItemClicked += (s, e) =>
+            {
+                // The drop-down closes first, so that no dialog of the command opens under it.
+                commands.Close();
+                m_Manager.ExecutionManager.ExecuteCommand((uint)e.ClickedItem.Tag);
+            };
             menu.Items.Add(instrument);
 
             Panel editor = new Panel { Dock = DockStyle.Fill };
