@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml;
 using Brimerel.TriPlusII.Common;
 using Brimerel.TriPlusII.DataObjects;
 using Brimerel.TriPlusII.Definitions;
@@ -36,6 +37,9 @@ namespace Brimerel.TriPlusII.Tests
                 host.Editor.MethodData = Method(eWorkingMode.Syringe, "PostWashSolventA", "7");
                 host.Manager.FileName = file;
                 Assert.True(host.Manager.Save(false));
+                new XmlDocument().Load(file);
+                // A file saved before declared UTF-16 for its UTF-8 bytes; it still opens.
+                File.WriteAllText(file, File.ReadAllText(file).Replace("encoding=\"utf-8\"", "encoding=\"utf-16\""));
 
                 host.Manager.New();
                 Assert.Equal(eWorkingMode.Undefined, host.Editor.GetCurrentWorkingMode());
@@ -171,6 +175,13 @@ namespace Brimerel.TriPlusII.Tests
                 Assert.Equal(2.5, volume);
                 Assert.Equal(1u, host.Editor.GetInjectionVolumeFromMethod(new MemoryStorage(), out volume));
                 Assert.Equal(0.5, volume);
+
+                MemoryStorage headspace = new MemoryStorage();
+                host.Editor.MethodData = Method(eWorkingMode.Headspace, "HSSampleVolume", "1000");
+                Assert.ThrowsAny<Exception>(() => host.Editor.Save(headspace));
+                new XmlDocument().Load(new MemoryStream(headspace.Streams["Method"].ToArray()));
+                Assert.Equal(0u, host.Editor.GetInjectionVolumeFromMethod(headspace, out volume));
+                Assert.Equal(1000, volume);
             }
         }
 

@@ -360,10 +360,19 @@ namespace Brimerel.TriPlusII.DataObjects
             m_Method = method;
         }
 
+        /// <summary>
+        /// The volume that the method injects: a Headspace method keeps it as its headspace
+        /// sample volume.
+        /// </summary>
         public double SampleVolume
         {
-            get { return double.Parse(m_Method.GetValue("SampleVolume"), CultureInfo.InvariantCulture); }
-            set { m_Method.SetValue("SampleVolume", value.ToString(CultureInfo.InvariantCulture)); }
+            get { return double.Parse(m_Method.GetValue(SampleVolumeName), CultureInfo.InvariantCulture); }
+            set { m_Method.SetValue(SampleVolumeName, value.ToString(CultureInfo.InvariantCulture)); }
+        }
+
+        private string SampleVolumeName
+        {
+            get { return m_Method.IsHS() ? "HSSampleVolume" : "SampleVolume"; }
         }
 
         public int InjectionSpeed

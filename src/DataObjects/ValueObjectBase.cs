@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Xml.Serialization;
 
 namespace Brimerel.TriPlusII.DataObjects
@@ -19,12 +20,23 @@ namespace Brimerel.TriPlusII.DataObjects
             }
         }
 
+        /// <summary>
+        /// The XML, declared as UTF-8: files, streams and the instrument get it as UTF-8 bytes.
+        /// </summary>
         public string Serialize()
         {
-            using (StringWriter writer = new StringWriter())
+            using (StringWriter writer = new Utf8StringWriter())
             {
                 new XmlSerializer(GetType()).Serialize(writer, this);
                 return writer.ToString();
+            }
+        }
+
+        private class Utf8StringWriter : StringWriter
+        {
+            public override Encoding Encoding
+            {
+                get { return Encoding.UTF8; }
             }
         }
 

@@ -265,7 +265,7 @@ namespace Brimerel.TriPlusII.InstrumentServer
         {
             lock (m_Lock)
             {
-                return ToText(m_Modules);
+                return m_Modules.Serialize();
             }
         }
 
@@ -293,7 +293,7 @@ namespace Brimerel.TriPlusII.InstrumentServer
             lock (m_Lock)
             {
                 ModuleData syringe = m_Modules.Modules.Find(module => module.Kind == ModuleData.Syringe);
-                return syringe != null ? Encoding.UTF8.GetBytes(ToText(syringe)) : null;
+                return syringe != null ? Encoding.UTF8.GetBytes(syringe.Serialize()) : null;
             }
         }
 
@@ -664,7 +664,10 @@ namespace Brimerel.TriPlusII.InstrumentServer
                 List<SampleResultInfo> results = new List<SampleResultInfo>();
                 for (int vial = firstVial; vial <= lastVial; vial++)
                 {
-                    results.Add(new SampleResultInfo { Vial = tray.ID + ":" + vial, Data = "Injected" });
+                    for (int injection = 1; injection <= repetition; injection++)
+                    {
+                        results.Add(new SampleResultInfo { Vial = tray.ID + ":" + vial, Data = "Injected" });
+                    }
                 }
                 StartRun("samples " + firstVial + " to " + lastVial, true, results);
                 return true;
@@ -947,14 +950,6 @@ namespace Brimerel.TriPlusII.InstrumentServer
         }
 
         #endregion
-
-        /// <summary>
-        /// The XML of a value object, declared as UTF-8 since it travels as UTF-8 bytes.
-        /// </summary>
-        private static string ToText(ValueObjectBase value)
-        {
-            return value.Serialize().Replace("encoding=\"utf-16\"", "encoding=\"utf-8\"");
-        }
 
         private static string FromBytes(byte[] data)
         {
