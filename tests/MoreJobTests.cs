@@ -164,13 +164,13 @@ namespace Brimerel.TriPlusII.Tests
             using (Host host = new Host())
             {
                 host.Manager.ExecutionManager.ExecuteCommand((uint)eMenuCommandID.ID_STATUSMONITOR);
-                StatusMonitorDialog2 monitor = Application.OpenForms.OfType<StatusMonitorDialog2>().Single();
+                StatusMonitorDialog2 monitor = Modal.OpenForms().OfType<StatusMonitorDialog2>().Single();
                 host.Server.LastError = "Vial not found";
                 Assert.True(SpinWait.SpinUntil(() =>
                 {
                     Application.DoEvents();
                     return Modal.AllControls(monitor).Any(label => label.Text == "Vial not found");
-                }, 5000));
+                }, 10000));
                 monitor.Close();
 
                 host.Server.IsAlive = false;

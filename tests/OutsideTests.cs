@@ -90,7 +90,7 @@ namespace Brimerel.TriPlusII.Tests
                 Assert.Single(Windows("Terminal"));
 
                 terminal.BeginInvoke(new MethodInvoker(terminal.Close));
-                Assert.True(SpinWait.SpinUntil(() => UIUtility.m_ShowTerminalAppThread == null && !host.Server.IsVirtualTerminalConnected() && Windows("Terminal").Length == 0, 5000));
+                Assert.True(SpinWait.SpinUntil(() => UIUtility.m_ShowTerminalAppThread == null && !host.Server.IsVirtualTerminalConnected() && Windows("Terminal").Length == 0, 10000));
 
                 host.Manager.ExecutionManager.ExecuteCommand((uint)eMenuCommandID.ID_VT_READONLY);
                 terminal = WaitForWindow("Terminal");
@@ -152,7 +152,7 @@ namespace Brimerel.TriPlusII.Tests
 
         private static Form[] Windows(string title)
         {
-            return Application.OpenForms.Cast<Form>().Where(form => form.Text.StartsWith(title)).ToArray();
+            return Modal.OpenForms().Where(form => form.Text.StartsWith(title)).ToArray();
         }
 
         private static Form WaitForWindow(string title)

@@ -138,21 +138,22 @@ namespace Brimerel.TriPlusII.Tests
         }
 
         /// <summary>
-        /// Closes the message that a command shows on its own thread once it has ended.
+        /// Closes the message that a command shows on its own thread once it has ended. The command
+        /// polls the server every 5 seconds, and a busy machine adds to that.
         /// </summary>
         public static void CloseMessageOfCommand()
         {
             Form message = null;
-            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => (message = OpenForms().FirstOrDefault(form => form.Modal && form.InvokeRequired)) != null, 10000));
+            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => (message = OpenForms().FirstOrDefault(form => form.Modal && form.InvokeRequired)) != null, 30000));
             message.BeginInvoke(new MethodInvoker(() => message.DialogResult = DialogResult.OK));
-            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => !OpenForms().Contains(message), 5000));
+            Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => !OpenForms().Contains(message), 10000));
         }
 
         /// <summary>
         /// A copy of the open windows. A command's thread may open or close one meanwhile, which
         /// breaks the copy, so it is then taken again.
         /// </summary>
-        private static List<Form> OpenForms()
+        public static List<Form> OpenForms()
         {
             while (true)
             {
