@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Brimerel.TriPlusII.DataObjects;
@@ -60,6 +62,14 @@ namespace Brimerel.TriPlusII.Tests
 
                 Assert.False(host.Manager.Save(false));
                 Assert.Equal("TriPlus RSH|OK|Post-injection solvent washes: 16 is outside 0 to 15.", Modal.Seen.Single().TrimEnd('|'));
+                // Neither the host's storage nor a template gets the method from before the edit.
+                MemoryStorage storage = new MemoryStorage();
+                string template = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".asm");
+                Modal.Answer(box => DialogResult.OK, box => DialogResult.OK);
+                Assert.ThrowsAny<Exception>(() => host.Editor.Save(storage));
+                Assert.Empty(storage.Streams);
+                Assert.False(host.Editor.Save(template));
+                Assert.False(File.Exists(template));
                 Screen.Edit(host.Window, "PostWashSolventA", "");
                 Modal.Answer(box => DialogResult.OK);
                 Assert.False(host.Editor.CanBeSaved(ref message));

@@ -49,6 +49,12 @@ namespace Brimerel.TriPlusII.Tests
                 Assert.Equal(eWorkingMode.Syringe, host.Editor.GetCurrentWorkingMode());
                 Assert.Equal("7", host.Editor.UIMethodData.GetValue("PostWashSolventA"));
                 Assert.False(host.Editor.IsModified());
+
+                // Cancelling the question to save the edits opens nothing.
+                Screen.Edit(host.Window, "PostWashSolventA", "8");
+                Modal.Answer(box => DialogResult.Cancel);
+                Assert.False(host.Manager.Open(file, false, false));
+                Assert.Equal("8", host.Editor.UIMethodData.GetValue("PostWashSolventA"));
             }
         }
 
@@ -61,7 +67,7 @@ namespace Brimerel.TriPlusII.Tests
                 File.WriteAllText(file, "not a method");
                 Modal.Answer(box => DialogResult.OK);
 
-                host.Manager.Load(file, false, false);
+                Assert.False(host.Manager.Load(file, false, false));
 
                 Assert.Equal("", host.Manager.FileName);
                 Assert.Contains(Modal.Seen, text => text.Contains("not a method and cannot be loaded"));
@@ -127,9 +133,9 @@ namespace Brimerel.TriPlusII.Tests
         }
 
         [Theory]
-        [InlineData(42, 1)]
-        [InlineData(43, 2)]
-        public void PageCountIsFortyEightLinesAPagePlusOne(int parameterCount, int pages)
+        [InlineData(43, 1)]
+        [InlineData(44, 2)]
+        public void PageCountIsFortyEightLinesAPage(int parameterCount, int pages)
         {
             TriPlusIIMethodData method = new TriPlusIIMethodData { WorkingMode = eWorkingMode.Custom, MethodScriptName = "Long" };
             method.MethodParameterValues = Enumerable.Range(0, parameterCount).Select(i => new TriPlusIIParameterDefinition { Name = "P" + i, Value = "1" }).ToList();

@@ -205,23 +205,27 @@ namespace Brimerel.TriPlusII.Managers
             // afterwards.
             Marshal.ReleaseComObject(storage);
         }
-        public void SaveUI(bool isCheckValidate)
+        public bool SaveUI(bool isCheckValidate)
         {
-            // When validation fails, nothing is taken from the view and m_method keeps its
-            // previous contents.
+            // When validation fails, nothing is taken from the view, m_method keeps its
+            // previous contents and false is returned.
             if ((isCheckValidate) && (!CanBeSaved()))
             {
-                return;
+                return false;
             }
             m_MethodEditorView.SaveData();
             m_method = m_MethodEditorView.DataInfo;
-
+            return true;
         }
         public void Save(IStorage storage)
         {
-            // Both the binary and the text form are written to the same storage. Either failure
-            // throws, and the storage is released only after both succeed.
-            SaveUI(true);
+            // Both the binary and the text form are written to the same storage. A method that
+            // fails validation, or either failure, throws, and the storage is released only after
+            // both succeed.
+            if (SaveUI(true) == false)
+            {
+                throw new IOException(ResourceUtility.GetString("Manager_CannotSaveData"));
+            }
             if (MethodUtility.SaveMethod<TriPlusIIMethodData>(storage, m_method) == false)
             {
                 LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " ViewID:" + AppEnvironment.ViewID.ToString() + "IComponentInterface2:Open - Can't save data");
@@ -273,9 +277,9 @@ namespace Brimerel.TriPlusII.Managers
             }
             catch (Exception ex)
             {
-                // An exception during loading is logged and still reports true. Only a
-                // LoadTemplate failure returns false.
-                ret = true;
+                // An exception during loading is logged and reports false, as a LoadTemplate
+                // failure does.
+                ret = false;
                 LogUtility.LogError(ex);
             }
             return ret;
@@ -284,7 +288,10 @@ namespace Brimerel.TriPlusII.Managers
         {
             try
             {
-                SaveUI(true);
+                if (SaveUI(true) == false)
+                {
+                    return false;
+                }
 
                 // The target folder is created first, so a save into a new template folder does
                 // not fail on a missing directory.
@@ -712,9 +719,9 @@ namespace Brimerel.TriPlusII.Managers
             try
             {
                 int LINE_OF_ONE_PAGE = 48;  //maxmium lines for one page.
-                // For example, 100 text lines give 100/48 = 2, plus 1, so 3 pages. An empty text
-                // still gives 1 page, which holds only the header.
-                return (method.GetMethodText().Count / LINE_OF_ONE_PAGE) + 1;
+                // For example, 100 text lines give 99/48 = 2, plus 1, so 3 pages, and 48 lines fill
+                // 1 page. An empty text still gives 1 page, which holds only the header.
+                return ((method.GetMethodText().Count - 1) / LINE_OF_ONE_PAGE) + 1;
             }
             catch (Exception ex)
             {
@@ -878,8 +885,12 @@ namespace Brimerel.TriPlusII.Managers
             }
             finally
             {
-                // The dialog is dropped after every call, so the null check above always builds a
-                // fresh one and no earlier selection state survives.
+                // The dialog is disposed and dropped after every call, so the null check above
+                // always builds a fresh one and no earlier selection state survives.
+                if (sampleSelectionDlg != null)
+                {
+                    sampleSelectionDlg.Dispose();
+                }
                 sampleSelectionDlg = null;
             }
             // The status is always OK. When the instrument is offline, the read fails or the user
@@ -944,6 +955,10 @@ namespace Brimerel.TriPlusII.Managers
             }
             finally
             {
+                if (sampleSelectionDlg != null)
+                {
+                    sampleSelectionDlg.Dispose();
+                }
                 sampleSelectionDlg = null;
             }
 

@@ -185,10 +185,10 @@ namespace Brimerel.TriPlusII.Managers
 				}
 
 				val = EnumToStringUtility.EnumToString((eMenuCommandID)id);
-				// Second and later instances get their number appended to the top menu caption,
-				// for example instance 3 gives "<caption>_3". Instances 0 and 1 keep the plain
-				// caption.
-				if (id == (uint)(eMenuCommandID.ID_MENU) && methodEditorManager.AppEnvironment.InstanceID >= 2)
+				// Second and later instances get their number appended to the top menu caption of
+				// either type, for example instance 3 gives "<caption>_3". Instances 0 and 1 keep the
+				// plain caption.
+				if ((id == (uint)(eMenuCommandID.ID_MENU) || id == (uint)(eMenuCommandID.ID_MENU_LS)) && methodEditorManager.AppEnvironment.InstanceID >= 2)
 				{
 					val += "_" + methodEditorManager.AppEnvironment.InstanceID.ToString();
 				}
@@ -1179,6 +1179,13 @@ namespace Brimerel.TriPlusII.Managers
 				{
 					LogUtility.LogError(ex);
 				}
+				finally
+				{
+					if (syringeExchangeDialog != null)
+					{
+						syringeExchangeDialog.Dispose();
+					}
+				}
             } 
 			return false;
 		}
@@ -1213,7 +1220,10 @@ namespace Brimerel.TriPlusII.Managers
 				}
 				catch (Exception ex)
 				{
+					// A failed read or lock request stops the exchange as a refused one does.
 					LogUtility.LogError(ex);
+					MessageBox.Show(ResourceUtility.GetString("Manager_CannotRunExchangeSyringeCommand"), methodEditorManager.DeviceName);
+					return;
 				}
 				finally
 				{

@@ -87,20 +87,22 @@ namespace Brimerel.TriPlusII.Managers
                 // is false.
                 if (showDialog || string.IsNullOrEmpty(this.FileName))
                 {
-                    SaveFileDialog saveFileDialog = new SaveFileDialog();
-                    saveFileDialog.Filter = "Autosampler Method files (*.asm)|*.asm|All files|*.*||";
-                    saveFileDialog.FilterIndex = 1;
-                    saveFileDialog.RestoreDirectory = true;
-                    saveFileDialog.AddExtension = true;
-                    saveFileDialog.CreatePrompt = true;
-                    saveFileDialog.DefaultExt = "asm";
-                    saveFileDialog.OverwritePrompt = true;
-                    saveFileDialog.FileName = this.FileName;
+                    using (SaveFileDialog saveFileDialog = new SaveFileDialog())
+                    {
+                        saveFileDialog.Filter = "Autosampler Method files (*.asm)|*.asm|All files|*.*||";
+                        saveFileDialog.FilterIndex = 1;
+                        saveFileDialog.RestoreDirectory = true;
+                        saveFileDialog.AddExtension = true;
+                        saveFileDialog.CreatePrompt = true;
+                        saveFileDialog.DefaultExt = "asm";
+                        saveFileDialog.OverwritePrompt = true;
+                        saveFileDialog.FileName = this.FileName;
 
-                    if (saveFileDialog.ShowDialog() == DialogResult.OK)
-                        fileName = saveFileDialog.FileName;
-                    else
-                        return false;
+                        if (saveFileDialog.ShowDialog() == DialogResult.OK)
+                            fileName = saveFileDialog.FileName;
+                        else
+                            return false;
+                    }
                 }
                 //audit trail
                 string auditTrailMessage = "";
@@ -191,14 +193,17 @@ namespace Brimerel.TriPlusII.Managers
             {
                 this.FileName = fileName;
                 // Loading failure clears FileName, so the next Save(false) opens the dialog and is
-                // audited as a 'New' command. The result is always true, even after a failure or a
-                // logged exception.
+                // audited as a 'New' command. A failure or a logged exception returns false.
                 if (!this.MethodEditorManager.Load(this.FileName, isLoadTemplate, IsStandardTemplateOnly))
+                {
                     this.FileName = "";
+                    return false;
+                }
             }
             catch (Exception ex)
             {
                 LogUtility.LogError(ex);
+                return false;
             }
             return true;
         }
@@ -208,9 +213,9 @@ namespace Brimerel.TriPlusII.Managers
             try
             {
                 // When QuerySave returns false (cancelled, failed save, or method not savable),
-                // nothing is loaded and the current method stays open.
+                // nothing is loaded, the current method stays open and false is returned.
                 if (!this.QuerySave())
-                    return true;
+                    return false;
 
                 if (string.IsNullOrEmpty(fileName))
                 {

@@ -203,12 +203,18 @@ using Brimerel.TriPlusII.Instrument;
                 catch (Exception exception)
                 {
                     LogUtility.LogError(exception);
+                    // A dialog that failed to initialize or show is disposed and dropped here.
+                    if (m_statusMonitorDialogThread != null)
+                    {
+                        m_statusMonitorDialogThread.Dispose();
+                        m_statusMonitorDialogThread = null;
+                    }
                 }
                 finally
                 {
-                    // Early exits (status check refused, or an exception before the dialog was
-                    // built) leave the dialog null. Clearing the thread reference here lets a
-                    // later ShowStatusMonitorOnNewThread start again. The normal path has already
+                    // Early exits (status check refused, or an exception) leave the dialog null.
+                    // Clearing the thread reference here lets a later
+                    // ShowStatusMonitorOnNewThread start again. The normal path has already
                     // cleared both fields above.
                     if (m_statusMonitorDialogThread == null)
                     {
@@ -411,8 +417,9 @@ using Brimerel.TriPlusII.Instrument;
 
         public static void ShowTerminalAppOnNewThread(VirtualInstrumentManager VirtualInstrumentManager, AppEnvironment AppEnvironment, int TriPlusType,bool isConnected, bool isReadOnly)
         {
-            // Only one terminal thread at a time. A second call is logged and ignored.
-            if (m_ShowTerminalAppThread != null)
+            // Only one terminal thread at a time. A second call while it runs is logged and
+            // ignored.
+            if (m_ShowTerminalAppThread != null && m_ShowTerminalAppThread.IsAlive)
             {
                 LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " ViewID:" + AppEnvironment.ViewID.ToString() + "m_ShowTerminalAppThread != null");
                 return;
