@@ -194,6 +194,11 @@ namespace Brimerel.TriPlusII.Tests
                 Modal.Answer(box => DialogResult.OK);
                 Assert.False(host.Manager.Save(false));
                 Assert.Contains("Volume: 20 is outside 0.1 to 10 µL.", Modal.Seen.Single());
+
+                // The instrument going offline refreshes its data but keeps the user's edit.
+                host.Server.IsAlive = false;
+                host.Editor.MethodEditorView.UpdateStatus();
+                Assert.Equal("20", host.Editor.UIMethodData.GetMethodParameters()["Volume"].Value);
             }
         }
     }

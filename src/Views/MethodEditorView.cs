@@ -209,8 +209,11 @@ namespace Brimerel.TriPlusII.Views
                 }
                 else
                 {
-                    string content = new System.IO.StreamReader(reader).ReadToEnd();
-                    m_MethodUIdef = (ItemsValue)ValueObjectBase.Deserialize(typeof(ItemsValue), content);
+                    using (System.IO.StreamReader streamReader = new System.IO.StreamReader(reader))
+                    {
+                        string content = streamReader.ReadToEnd();
+                        m_MethodUIdef = (ItemsValue)ValueObjectBase.Deserialize(typeof(ItemsValue), content);
+                    }
                 }
 
                 this.SubscribeEvent();
@@ -255,11 +258,14 @@ namespace Brimerel.TriPlusII.Views
                 m_savedDataInfo = dataInfo;
                 m_dataInfo = (TriPlusIIMethodData)m_savedDataInfo.Clone();
                 ResetUI(m_dataInfo, isInitUI);
-                m_Init = false;
             }
             catch (Exception ex)
             {
                 LogUtility.LogError(ex);
+            }
+            finally
+            {
+                m_Init = false;
             }
 
         }
@@ -1184,12 +1190,14 @@ namespace Brimerel.TriPlusII.Views
                         {
                             LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " ViewID:" + AppEnvironment.ViewID.ToString() + " MethodEditorView::UpdateStatus() - Refresh instrument data - status.IsAlive = " + status.IsAlive.ToString() + " m_savedDataInfo.WorkingMode = " + m_savedDataInfo.WorkingMode.ToString());
                             // Both copies get the same instrument data so that the refresh does
-                            // not show up as a user modification.
+                            // not show up as a user modification. The controls are refreshed from
+                            // the working copy with the user's edits, read from them first.
+                            this.m_dataInfo = this.UIDataInfo;
                             this.m_dataInfo.IsConnected = status.IsAlive;
                             this.m_dataInfo.InstrumentObjects = VirtualInstrumentManager.TriPlusIIInstrumentData;
                             this.m_savedDataInfo.IsConnected = m_dataInfo.IsConnected;
                             this.m_savedDataInfo.InstrumentObjects = m_dataInfo.InstrumentObjects;
-                            this.SetData(m_savedDataInfo);
+                            this.SetData(m_dataInfo);
 
                             m_IsAlive = status.IsAlive;
                             m_InitRefresh = true;
