@@ -367,18 +367,18 @@ namespace Brimerel.TriPlusII.Managers
                         m_method.AuditTrailData.UserName = UserName;
                         m_method.AuditTrailData.Comment = comment;
 
-                        string comment2 = "";
-                        string stringVer = "";
-                        IDictionary<string, TriPlusIIParameterDefinition> tmp = null;
-                        // Without a service proxy, tmp stays null and AddTrailData receives no
-                        // script definitions.
+                        string methodDescription = "";
+                        string scriptName = "";
+                        IDictionary<string, TriPlusIIParameterDefinition> parameterDefinitions = null;
+                        // Without a service proxy, parameterDefinitions stays null and AddTrailData
+                        // receives no script definitions.
                         if (VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy != null)
                         {
-                            tmp = VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript(m_method.GetScripName(), "", ref stringVer, ref comment2);
+                            parameterDefinitions = VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript(m_method.GetScripName(), "", ref scriptName, ref methodDescription);
                         }
                         // The comment and user name set above become part of the trail entries
                         // built here.
-                        m_method.AddTrailData(uiMethodData, tmp);
+                        m_method.AddTrailData(uiMethodData, parameterDefinitions);
                     }
                 }
                 else
@@ -1020,10 +1020,10 @@ namespace Brimerel.TriPlusII.Managers
                         // The instrument data is refreshed before the script read, and the view is
                         // then updated with the returned description.
                         VirtualInstrumentManager.GetInstrumentData(ref m_method);
-                        string msg = "";
-                        string str = "";
-                        ((DataEventArgs)args.Data).OutData = VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript("Custom", (string)((DataEventArgs)args.Data).Data, ref str, ref msg);
-                        m_method.MethodDescription = msg;
+                        string methodDescription = "";
+                        string scriptName = "";
+                        ((DataEventArgs)args.Data).OutData = VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript("Custom", (string)((DataEventArgs)args.Data).Data, ref scriptName, ref methodDescription);
+                        m_method.MethodDescription = methodDescription;
                         m_MethodEditorView.UpdateMethodData(m_method);
 
                     }
@@ -1048,10 +1048,10 @@ namespace Brimerel.TriPlusII.Managers
                     try
                     {
                         VirtualInstrumentManager.GetInstrumentData(ref m_method);
-                        string msg = "";
-                        string str = "";
-                        ((DataEventArgs)args.Data).OutData = VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript((string)((DataEventArgs)args.Data).Data, "", ref str, ref msg);
-                        m_method.MethodDescription = msg;
+                        string methodDescription = "";
+                        string scriptName = "";
+                        ((DataEventArgs)args.Data).OutData = VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript((string)((DataEventArgs)args.Data).Data, "", ref scriptName, ref methodDescription);
+                        m_method.MethodDescription = methodDescription;
                         m_MethodEditorView.UpdateMethodData(m_method);
 
                     }

@@ -708,10 +708,10 @@ namespace Brimerel.TriPlusII.Managers
 				string script = this.PrepareLoadCustomMethod();
 				if (string.IsNullOrEmpty(script))
 					return;
-				string version = "";
-				string editor = "";
-				System.Collections.Generic.IDictionary<string, TriPlusIIParameterDefinition> parameters = this.VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript("Custom", script, ref editor, ref version);
-				methodEditorManager.LoadCustomMethod(parameters, editor, version, script);
+				string methodDescription = "";
+				string scriptName = "";
+				System.Collections.Generic.IDictionary<string, TriPlusIIParameterDefinition> parameters = this.VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript("Custom", script, ref scriptName, ref methodDescription);
+				methodEditorManager.LoadCustomMethod(parameters, scriptName, methodDescription, script);
 			}
 			catch (Exception ex)
 			{
@@ -726,13 +726,13 @@ namespace Brimerel.TriPlusII.Managers
 				string script = this.PrepareLoadCustomMethod();
 				if (string.IsNullOrEmpty(script))
 					return;
-				string version = "";
-				string editor = "";
-				System.Collections.Generic.IDictionary<string, TriPlusIIParameterDefinition> parameters = this.VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript("Custom", script, ref editor, ref version);
-				// editor and version are passed by ref to both reads, so the values from this
-				// second read are the ones handed on.
-				byte[] methodData = this.VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodEditorData("Custom", script, ref editor, ref version);
-				methodEditorManager.LoadCustomMethod2(methodData, parameters, editor, version, script);
+				string methodDescription = "";
+				string scriptName = "";
+				System.Collections.Generic.IDictionary<string, TriPlusIIParameterDefinition> parameters = this.VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript("Custom", script, ref scriptName, ref methodDescription);
+				// scriptName and methodDescription are passed by ref to both reads, so the values
+				// from this second read are the ones handed on.
+				byte[] methodData = this.VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.ReadMethodEditorData("Custom", script, ref scriptName, ref methodDescription);
+				methodEditorManager.LoadCustomMethod2(methodData, parameters, scriptName, methodDescription, script);
 			}
 			catch (Exception ex)
 			{
@@ -1420,21 +1420,20 @@ namespace Brimerel.TriPlusII.Managers
 		}
 
 		/// <summary>
-		/// The parameter shadows the field of the same name. Callers pass the field by ref so that
-		/// a lazily created object is stored back.
+		/// Callers pass the field by ref so that a lazily created object is stored back.
 		/// </summary>
-		private void SetupOfflineCommandData(ref TriPlusIIMethodData m_OfflineCommandData)
+		private void SetupOfflineCommandData(ref TriPlusIIMethodData offlineCommandData)
 		{
-			if (m_OfflineCommandData == null)
+			if (offlineCommandData == null)
 			{
-				m_OfflineCommandData = new TriPlusIIMethodData();
+				offlineCommandData = new TriPlusIIMethodData();
 			}
-			this.VirtualInstrumentManager.GetInstrumentData(ref m_OfflineCommandData);
-            m_OfflineCommandData.Configuration = methodEditorManager.ConfigurationData;
-            m_OfflineCommandData.AppEnvironment = methodEditorManager.AppEnvironment;
+			this.VirtualInstrumentManager.GetInstrumentData(ref offlineCommandData);
+            offlineCommandData.Configuration = methodEditorManager.ConfigurationData;
+            offlineCommandData.AppEnvironment = methodEditorManager.AppEnvironment;
             // Overwrites any earlier mode with the editor's current one. Callers then replace
             // Undefined with a default fitting their command.
-            m_OfflineCommandData.WorkingMode = methodEditorManager.GetCurrentWorkingMode();            
+            offlineCommandData.WorkingMode = methodEditorManager.GetCurrentWorkingMode();            
         }
 
 		#region Events		

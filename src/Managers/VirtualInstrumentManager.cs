@@ -218,10 +218,10 @@ namespace Brimerel.TriPlusII.Managers
 #region mixed versions interface
                     if (TriPlusIIVirtualInstrumentServiceProxy != null)
                     {
-                        string logfile = "";
-                        string errmsg = "";
+                        string name = "";
+                        string description = "";
 
-                        dicParameterDefinitions = TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript(scriptName, "", ref logfile, ref errmsg);
+                        dicParameterDefinitions = TriPlusIIVirtualInstrumentServiceProxy.ReadMethodScript(scriptName, "", ref name, ref description);
                     }
 #endregion
                 }
@@ -298,13 +298,13 @@ namespace Brimerel.TriPlusII.Managers
         /// <returns>0 if success</returns>
         public uint ValidateVial(string strVial, string strTrayName, bool bAcquisition)
         {
-            uint retIValid = 0;
+            uint ret = 0;
 
             try
             {
                 if (IsInstrumentAlive())
                 {
-                    retIValid = TriPlusIIVirtualInstrumentServiceProxy.ValidateVial(strVial, strTrayName, bAcquisition);
+                    ret = TriPlusIIVirtualInstrumentServiceProxy.ValidateVial(strVial, strTrayName, bAcquisition);
                 }
             }
             catch (Exception ex)
@@ -313,19 +313,19 @@ namespace Brimerel.TriPlusII.Managers
                 return 1;
             }
 
-            return retIValid;
+            return ret;
         }
 
         /// <returns>0 if success</returns>
         public uint GetNextVial(ref string strNextVial, string strCurrentVial, string strTrayName)
         {
-            uint retIValid = 0;
+            uint ret = 0;
 
             try
             {
                 if (IsInstrumentAlive())
                 {
-                    retIValid = TriPlusIIVirtualInstrumentServiceProxy.GetNextVial(ref strNextVial, strCurrentVial, strTrayName);
+                    ret = TriPlusIIVirtualInstrumentServiceProxy.GetNextVial(ref strNextVial, strCurrentVial, strTrayName);
                 }
             }
             catch (Exception ex)
@@ -334,7 +334,7 @@ namespace Brimerel.TriPlusII.Managers
                 return 1;
             }
 
-            return retIValid;
+            return ret;
         }
 
 
@@ -451,7 +451,7 @@ namespace Brimerel.TriPlusII.Managers
                 try
                 {
                     LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " ViewID:" + AppEnvironment.ViewID.ToString() + " VirtualInstrumentManager:ProcessInProgressCommandMethod - Begin");
-                    SampleResultInfo[] ret1s = new SampleResultInfo[] {};
+                    SampleResultInfo[] results = new SampleResultInfo[] {};
                     bool isFinish = false;
                     // The client is registered as a periodical monitor and marked alive on every
                     // poll, so the server keeps treating it as attached during the run.
@@ -465,7 +465,7 @@ namespace Brimerel.TriPlusII.Managers
                         {
                             TriPlusIIVirtualInstrumentServiceProxy.SetClientAlive(m_parentID);
                         }
-                        isFinish = TriPlusIIVirtualInstrumentServiceProxy.RunFinish(ref msg, ref ret1s);
+                        isFinish = TriPlusIIVirtualInstrumentServiceProxy.RunFinish(ref msg, ref results);
                         // Polls every 5 seconds. The sleep also follows the final check, so this
                         // method always takes at least 5 seconds.
                         System.Threading.Thread.Sleep(5000);
@@ -476,9 +476,9 @@ namespace Brimerel.TriPlusII.Managers
                     }
                     // Only the first result is reported, and only when results were requested for
                     // the offline command.
-                    if (m_OfflineCommandParameters.IsGetResult && ret1s.GetLength(0) > 0)
+                    if (m_OfflineCommandParameters.IsGetResult && results.GetLength(0) > 0)
                     {
-                        sampleResultInfo = ret1s[0];
+                        sampleResultInfo = results[0];
                     }
                 }
                 catch (Exception ex)

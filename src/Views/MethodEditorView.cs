@@ -1250,7 +1250,7 @@ namespace Brimerel.TriPlusII.Views
         {
             try
             {
-                Boolean use_default = false;
+                Boolean isHelpShown = false;
                 if (System.IO.File.Exists(HelpFileName))
                 {
                     // Try selected tab page and find to topic id
@@ -1260,15 +1260,15 @@ namespace Brimerel.TriPlusII.Views
                         if (HelpTopicIDDic.ContainsKey(tag))
                         {
                             Help.ShowHelp(this, HelpFileName, HelpNavigator.TopicId, HelpTopicIDDic[tag]);
-                            use_default = true;
+                            isHelpShown = true;
                         }
                     }
 
                     // Failed, use default
-                    if (!use_default && HelpTopicIDDic.ContainsKey(ControlID_InstrumentMethodSetup))
+                    if (!isHelpShown && HelpTopicIDDic.ContainsKey(ControlID_InstrumentMethodSetup))
                     {
                         Help.ShowHelp(this, HelpFileName, HelpNavigator.TopicId, HelpTopicIDDic[ControlID_InstrumentMethodSetup]);
-                        use_default = true;
+                        isHelpShown = true;
                     }
                 }
             }
