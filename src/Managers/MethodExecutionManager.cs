@@ -137,7 +137,7 @@ namespace Brimerel.TriPlusII.Managers
 			User32.AppendMenu(m_hMenu, User32.MenuFlags.MF_STRING, (UIntPtr)(uint)eMenuCommandID.ID_LOAD_CUSTOM, EnumToStringUtility.EnumToString(eMenuCommandID.ID_LOAD_CUSTOM));
 			User32.AppendMenu(m_hMenu, User32.MenuFlags.MF_SEPARATOR, UIntPtr.Zero, IntPtr.Zero);
 			// LC-Special
-			if (config.TriPlusType == 0)
+			if (config.TriPlusType == (int)TriPlusType.TriPlusRSH)
 			{
 				User32.AppendMenu(m_hMenu, User32.MenuFlags.MF_STRING, (UIntPtr)(uint)eMenuCommandID.ID_FIBER_CONDITIONING, EnumToStringUtility.EnumToString(eMenuCommandID.ID_FIBER_CONDITIONING));
 				User32.AppendMenu(m_hMenu, User32.MenuFlags.MF_STRING, (UIntPtr)(uint)eMenuCommandID.ID_CONDITIONING_MODE_ON, EnumToStringUtility.EnumToString(eMenuCommandID.ID_CONDITIONING_MODE_ON));
@@ -158,7 +158,7 @@ namespace Brimerel.TriPlusII.Managers
 			User32.AppendMenu(m_hMenu, User32.MenuFlags.MF_STRING, (UIntPtr)(uint)eMenuCommandID.ID_SAMPLERVIEW, EnumToStringUtility.EnumToString(eMenuCommandID.ID_SAMPLERVIEW));
 			User32.AppendMenu(m_hMenu, User32.MenuFlags.MF_STRING, (UIntPtr)(uint)eMenuCommandID.ID_TRAY_CONFIGURATION, EnumToStringUtility.EnumToString(eMenuCommandID.ID_TRAY_CONFIGURATION));
 			// LC-Special
-			if (config.TriPlusType == 0)
+			if (config.TriPlusType == (int)TriPlusType.TriPlusRSH)
 			{
 				User32.AppendMenu(m_hMenu, User32.MenuFlags.MF_STRING, (UIntPtr)(uint)eMenuCommandID.ID_SYRINGEEXCHANGE, EnumToStringUtility.EnumToString(eMenuCommandID.ID_SYRINGEEXCHANGE));
 			}
@@ -178,7 +178,7 @@ namespace Brimerel.TriPlusII.Managers
 				// TriPlusType 1 uses the ID_MENU_LS caption for the top menu.
 				if (id == (uint)eMenuCommandID.ID_MENU)
 				{
-					if (methodEditorManager.ConfigurationData.TriPlusType == 1)
+					if (methodEditorManager.ConfigurationData.TriPlusType == (int)TriPlusType.TriPlus100LS)
 					{
 						id = (uint)eMenuCommandID.ID_MENU_LS;
 					}
@@ -1154,7 +1154,7 @@ namespace Brimerel.TriPlusII.Managers
 				{
 					syringeExchangeDialog = new SyringeExchangeDialog();
 					syringeExchangeDialog.StartPosition = FormStartPosition.CenterScreen;
-					if (triPlusType == 0)
+					if (triPlusType == (int)TriPlusType.TriPlusRSH)
 					{
 						syringeExchangeDialog.Title = ResourceUtility.GetString("ShowSyringeConfiguration_Title");
 					}
