@@ -176,7 +176,7 @@ namespace Brimerel.TriPlusII.Managers
         }
         public void Open(IStorage storage)
         {
-            m_method = MethodUtility.LoadMethod<TriPlusIIMethodData>(storage) as TriPlusIIMethodData;
+            m_method = MethodUtility.LoadMethod<TriPlusIIMethodData>(storage);
             if (m_method != null)
             {
                 m_method.Configuration = ConfigurationData;
@@ -427,7 +427,7 @@ namespace Brimerel.TriPlusII.Managers
             {
                 // This replaces the edited method without updating the view. Unlike Open, the
                 // storage is not released here, so the caller keeps ownership of it.
-                m_method = MethodUtility.LoadMethod<TriPlusIIMethodData>(storage) as TriPlusIIMethodData;
+                m_method = MethodUtility.LoadMethod<TriPlusIIMethodData>(storage);
                 dVolume = m_method.FirstInjectorData.SampleVolume;
             }
             catch (Exception ex)
@@ -540,7 +540,6 @@ namespace Brimerel.TriPlusII.Managers
                 // This sends the current, unsaved contents of the editor rather than m_method.
                 TriPlusIIMethodData tmpMethod = m_MethodEditorView.UIDataInfo;
                 IDictionary<string, DataValue> parameters = tmpMethod.GetMethodParameters();
-                string scriptName = tmpMethod.GetScripName();
                 VirtualInstrumentManager.TriPlusIIVirtualInstrumentServiceProxy.DownloadMethod(tmpMethod.GetScripName(), parameters, tmpMethod.MethodScript);            
             }
             catch (Exception ex)

@@ -327,10 +327,6 @@ using Brimerel.TriPlusII.Instrument;
                 {
                     LogUtility.LogError(exception);
                 }
-                finally
-                {
-
-                }
             }
         }
         #region Methods - Public
@@ -572,7 +568,7 @@ using Brimerel.TriPlusII.Instrument;
         public static bool CheckAvailability(AppEnvironment appEnvironment, TriPlusIIConfigurationData configData, VirtualInstrumentManager virtualInstrumentManager)
         {
             // Any exception turns the result false in the catch below.
-            bool result = true; ;
+            bool result = true;
             try
             {
                 LogUtility.LogMessage("InstID:" + appEnvironment.InstID.ToString() + " ViewID:" + appEnvironment.ViewID.ToString() + " ConfigurationDialog:CheckAvailability - Try to check availability");

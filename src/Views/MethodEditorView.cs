@@ -1023,7 +1023,7 @@ namespace Brimerel.TriPlusII.Views
 
             if (args != null && args.Name != null)
             {
-                if (((string)args.Name) == ("EVENT_METHOD_EDITOR_NewMethod" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
+                if (args.Name == ("EVENT_METHOD_EDITOR_NewMethod" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
                 {
                     LogUtility.LogMessage("OnDataChanged - InstID:" + AppEnvironment.InstID.ToString() + " ViewID:" + AppEnvironment.ViewID.ToString());
                     GetData(ref m_savedDataInfo);
@@ -1032,7 +1032,7 @@ namespace Brimerel.TriPlusII.Views
                     LogUtility.LogMessage("OnDataChanged - InstID:" + AppEnvironment.InstID.ToString() + " ViewID:" + AppEnvironment.ViewID.ToString() + " NewMethod - WorkingMode:" + m_savedDataInfo.WorkingMode.ToString());
                     Initialize(m_savedDataInfo, true);
                 }
-                else if (((string)args.Name) == ("EVENT_METHOD_EDITOR_InjectionMode" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
+                else if (args.Name == ("EVENT_METHOD_EDITOR_InjectionMode" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
                 {
                     // Page visibility and titles are updated before data is pushed, so the Sync,
                     // Washes and second-port pages refresh with the right layout.
@@ -1042,28 +1042,28 @@ namespace Brimerel.TriPlusII.Views
                     SetData(ControlID_Washes);
                     SetData(ControlID_SecondInjectorPort);
                 }
-                else if (((string)args.Name) == ("EVENT_METHOD_EDITOR_InjectionType" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
+                else if (args.Name == ("EVENT_METHOD_EDITOR_InjectionType" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
                 {
                     SetupUIOnInjectorType(m_dataInfo);
                 }
-                else if (((string)args.Name) == ("EVENT_METHOD_EDITOR_Syringe" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
+                else if (args.Name == ("EVENT_METHOD_EDITOR_Syringe" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
                 {
                     SetData(ControlID_Washes);
                     SetData(ControlID_Sync);
                     SetData(ControlID_SecondInjectorPort);
                     SetData(ControlID_Advanced);
                 }
-                else if (((string)args.Name) == ("EVENT_METHOD_EDITOR_HSSyringeVolume" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
+                else if (args.Name == ("EVENT_METHOD_EDITOR_HSSyringeVolume" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
                 {
                     SetData(ControlID_HSSyringe);
                     SetData(ControlID_HSWashes);
                 }
-                else if (((string)args.Name) == ("EVENT_METHOD_EDITOR_PreWashStation" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
+                else if (args.Name == ("EVENT_METHOD_EDITOR_PreWashStation" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
                 {
                     SetData(ControlID_Advanced);
                     SetData(ControlID_Sync);
                 }
-                else if (((string)args.Name) == ("EVENT_METHOD_EDITOR_InjectionSpeed" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
+                else if (args.Name == ("EVENT_METHOD_EDITOR_InjectionSpeed" + AppEnvironment.InstID.ToString() + AppEnvironment.ViewID.ToString()))
                 {
                     SetData(ControlID_Sync);
                 }
